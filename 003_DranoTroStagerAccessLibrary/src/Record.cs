@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+
+namespace DranoTro.StagerAccessLibrary
+{
+    public class Record
+    {
+        private readonly JObject _jsonObject;
+
+        public Record(JObject content)
+        {
+            _jsonObject = content;
+        }
+
+        public string GetProperty(string key)
+        {
+            return _jsonObject.Value<string>(key);
+        }
+
+        public RecordArray GetArray(string key)
+        {
+            JToken record = _jsonObject.GetValue(key);
+            if (record != null && record.HasValues)
+            {
+                JArray content = _jsonObject.Value<JArray>(key);
+                RecordArray recordArray = new RecordArray(content);
+
+                return recordArray;
+            }
+            return null;
+        }
+
+        public Record GetRecord(string key)
+        {
+            if (_jsonObject.GetValue(key) != null && _jsonObject.GetValue(key).HasValues)
+            {
+                JObject content = _jsonObject.Value<JObject>(key);
+                Record record = new Record(content);
+
+                return record;
+            }
+            return null;
+        }
+
+        public IEnumerable<RecordProperty> GetProperties()
+        {
+            if (null == _jsonObject)
+            {
+                return null;
+            }
+
+            IEnumerable<JProperty> properties = _jsonObject.Children<JProperty>();
+            List<RecordProperty> recordProperties = new List<RecordProperty>();
+            foreach (JProperty property in properties)
+            {
+                if (property.Value.Type.Equals(JTokenType.String) || property.Value.Type.Equals(JTokenType.Date) || 
+                    property.Value.Type.Equals(JTokenType.Boolean) || property.Value.Type.Equals(JTokenType.Integer) ||
+                    property.Value.Type.Equals(JTokenType.Float))
+                {
+                    recordProperties.Add(new RecordProperty { Name = property.Name, Value = (string)property.Value.ToObject(typeof(String)) });
+                }
+            }
+            return recordProperties;
+        }
+    }
+}
