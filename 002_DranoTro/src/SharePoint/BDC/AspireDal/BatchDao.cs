@@ -5,7 +5,6 @@ using DranoTro.SharePoint.BDC.AspireBdo;
 using DranoTro.SharePoint.BDC.LogWriter;
 using DranoTro.StagerAccessLibrary;
 using DranoTro.StagerBDCPlugin.StagerBDCPluginModel;
-using StagerSecurityContext;
 
 namespace DranoTro.SharePoint.BDC.AspireDal
 {
