@@ -5,7 +5,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace DranoTro.Tests {
+namespace Tests {
   public class LogWriterTests {
     [Fact]
     public void EachLevelReachesTheTraceUnderItsCategoryAndSeverity() {

@@ -62,6 +62,14 @@ namespace DranoTro.StagerAccessLibrary
                 {
                     recordProperties.Add(new RecordProperty { Name = property.Name, Value = (string)property.Value.ToObject(typeof(String)) });
                 }
+                else if (property.Value.Type.Equals(JTokenType.Array))
+                {
+                    // A repeated field holds its values in an array: each is one property of its name.
+                    foreach (JValue value in property.Value.Children<JValue>())
+                    {
+                        recordProperties.Add(new RecordProperty { Name = property.Name, Value = (string)value.ToObject(typeof(String)) });
+                    }
+                }
             }
             return recordProperties;
         }

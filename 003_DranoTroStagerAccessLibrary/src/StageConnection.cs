@@ -69,6 +69,11 @@ namespace DranoTro.StagerAccessLibrary
                         streamWriter.Write(requestBody);
                     }
                 }
+                else if (httpMethod != "GET")
+                {
+                    // An empty PUT still states its length, which servers require of it.
+                    httpWebRequest.ContentLength = 0;
+                }
                 httpWebRequest.ContentType = "application/json";
 
                 if (!string.IsNullOrEmpty(this._certificatePath))
