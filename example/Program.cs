@@ -1,18 +1,25 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using AspireSecurityTrimmer;
 using DranoTro.StagerBDCPlugin.StagerBDCPluginModel;
 using Microsoft.BusinessData.MetadataModel;
 using Microsoft.BusinessData.MetadataModel.Collections;
+using Microsoft.IdentityModel.Claims;
+using Microsoft.Office.Server.Search.Administration;
+using Microsoft.Office.Server.UserProfiles;
 
 namespace ExampleHost {
   /// <summary>
   /// Does the host's part and no more: loads the connector as SharePoint's Business Connectivity
-  /// Services does and calls one of its methods.
+  /// Services does and calls one of its methods, or the security trimmer as SharePoint Search does
+  /// for one query.
   /// </summary>
   public static class Program {
-    private const string Usage = "Usage: ExampleHost.exe full | incremental | get ID";
+    private const string Usage = "Usage: ExampleHost.exe full | incremental | get ID | trim NAME~VALUE~... [--profile ACCOUNT=SAVED_ACCOUNT_NAME]... CLAIM_TYPE=VALUE...";
 
     public static int Main(string[] args) {
       string command = args.Length > 0 ? args[0] : string.Empty;
@@ -41,6 +48,10 @@ namespace ExampleHost {
         }
       } else if (command == "get" && args.Length == 2) {
         Print(LoadConnector().GetAspireDocument(args[1]));
+      } else if (command == "trim" && args.Length > 1) {
+        foreach (Tuple<Claim, bool> access in Trim(args[1], args.Skip(2).ToArray())) {
+          Console.WriteLine("{0} | {1} | {2}", access.Item1.ClaimType, access.Item1.Value, access.Item1.Issuer);
+        }
       } else {
         Console.Error.WriteLine(Usage);
         return 2;
@@ -68,6 +79,33 @@ namespace ExampleHost {
       StagerBDCPlugin connector = new StagerBDCPlugin();
       connector.LobSystemInstance = new LobSystemInstance(properties ?? ReadModelProperties(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StagerBDCPlugin.bdcm")));
       return connector;
+    }
+
+    /// <summary>
+    /// Search initializes the trimmer with the properties given as New-SPEnterpriseSearchSecurityTrimmer's
+    /// -Properties, then asks it for the claims of one query's identity.
+    /// </summary>
+    public static IEnumerable<Tuple<Claim, bool>> Trim(string properties, params string[] profilesAndClaims) {
+      NameValueCollection staticProperties = new NameValueCollection();
+      string[] namesAndValues = properties.Split('~');
+      for (int i = 0; i + 1 < namesAndValues.Length; i += 2) {
+        staticProperties[namesAndValues[i]] = namesAndValues[i + 1];
+      }
+      List<Claim> claims = new List<Claim>();
+      for (int i = 0; i < profilesAndClaims.Length; i++) {
+        if (profilesAndClaims[i] == "--profile" && i + 1 < profilesAndClaims.Length) {
+          string[] accountNames = profilesAndClaims[++i].Split(new[] { '=' }, 2);
+          UserProfile profile = new UserProfile();
+          profile.Values["SPS-SavedAccountName"] = accountNames[1];
+          UserProfileManager.Profiles[accountNames[0]] = profile;
+        } else {
+          string[] typeAndValue = profilesAndClaims[i].Split(new[] { '=' }, 2);
+          claims.Add(new Claim(typeAndValue[0], typeAndValue[1], System.Security.Claims.ClaimValueTypes.String, "SharePoint", "SharePoint"));
+        }
+      }
+      AspireSecurityPreTrimmer trimmer = new AspireSecurityPreTrimmer();
+      trimmer.Initialize(staticProperties, new SearchServiceApplication());
+      return trimmer.AddAccess(new Dictionary<string, object>(), new ClaimsIdentity(claims));
     }
 
     private static void Print(AspireDocument document) {

@@ -27,33 +27,11 @@ namespace StagingRepository {
     }
 
     /// <summary>
-    /// Starts answering under url on a background thread; stop the returned listener to end.
+    /// Starts answering under url; close the returned listener to end.
     /// </summary>
     public static HttpListener Start(string url, string folder) {
       string basePath = new Uri(url).AbsolutePath.TrimEnd('/');
-      HttpListener listener = new HttpListener();
-      listener.Prefixes.Add(url.TrimEnd('/') + "/");
-      listener.Start();
-      Thread thread = new Thread(() => {
-        while (listener.IsListening) {
-          HttpListenerContext context;
-          try {
-            context = listener.GetContext();
-          } catch (HttpListenerException) {
-            return;
-          } catch (ObjectDisposedException) {
-            return;
-          }
-          try {
-            Answer(context, basePath, folder);
-          } catch (Exception e) {
-            Console.Error.WriteLine("{0} {1}: {2}", context.Request.HttpMethod, context.Request.Url, e.Message);
-          }
-        }
-      });
-      thread.IsBackground = true;
-      thread.Start();
-      return listener;
+      return Stubs.Listener.Start(url, context => Answer(context, basePath, folder));
     }
 
     private static void Answer(HttpListenerContext context, string basePath, string folder) {
