@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 
 namespace GroupExpansion {
@@ -15,14 +14,7 @@ namespace GroupExpansion {
     public const string DefaultUrl = "http://localhost:50505/groupExpansion";
 
     public static void Main(string[] args) {
-      if (args.Length < 1) {
-        Console.Error.WriteLine("Usage: GroupExpansion.exe USERS_FILE [BASE_URL]");
-        Environment.Exit(2);
-      }
-      string url = args.Length > 1 ? args[1] : DefaultUrl;
-      Start(url, args[0]);
-      Console.WriteLine("Group expansion at {0}, users in {1}", url, Path.GetFullPath(args[0]));
-      Thread.Sleep(Timeout.Infinite);
+      Stubs.Listener.Run(args, "Usage: GroupExpansion.exe USERS_FILE [BASE_URL]", DefaultUrl, Start);
     }
 
     /// <summary>

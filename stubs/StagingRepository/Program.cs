@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -16,14 +15,7 @@ namespace StagingRepository {
     public const string DefaultUrl = "http://localhost:50507/stager";
 
     public static void Main(string[] args) {
-      if (args.Length < 1) {
-        Console.Error.WriteLine("Usage: StagingRepository.exe DATA_FOLDER [BASE_URL]");
-        Environment.Exit(2);
-      }
-      string url = args.Length > 1 ? args[1] : DefaultUrl;
-      Start(url, args[0]);
-      Console.WriteLine("Staging repository at {0}, storage units in {1}", url, Path.GetFullPath(args[0]));
-      Thread.Sleep(Timeout.Infinite);
+      Stubs.Listener.Run(args, "Usage: StagingRepository.exe DATA_FOLDER [BASE_URL]", DefaultUrl, Start);
     }
 
     /// <summary>
