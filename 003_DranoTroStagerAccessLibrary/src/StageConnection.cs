@@ -71,7 +71,7 @@ namespace DranoTro.StagerAccessLibrary
                 }
                 else if (httpMethod != "GET")
                 {
-                    // An empty PUT still states its length, which servers require of it.
+                    // A request other than GET with no body still states its length, which servers require.
                     httpWebRequest.ContentLength = 0;
                 }
                 httpWebRequest.ContentType = "application/json";
