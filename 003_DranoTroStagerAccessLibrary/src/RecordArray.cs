@@ -18,7 +18,7 @@ namespace DranoTro.StagerAccessLibrary
 
         public RecordArray GetArray(string key)
         {
-            JArray content = _jsonArray.Value<JArray>(key);
+            JArray content = _jsonArray.Value<JArray>(int.Parse(key));
             RecordArray recordArray = new RecordArray(content);
 
             return recordArray;
@@ -36,7 +36,7 @@ namespace DranoTro.StagerAccessLibrary
         }
 
         public Record GetRecord(string key) {
-            JObject record = _jsonArray.Value<JObject>(key);
+            JObject record = _jsonArray.Value<JObject>(int.Parse(key));
             Record recordProp = new Record(record);
 
             return recordProp;

@@ -62,6 +62,7 @@ namespace DranoTro.StagerAccessLibrary
                 httpWebRequest = WebRequest.Create(RequestUrl) as HttpWebRequest;
                 httpWebRequest.Method = httpMethod;
 
+                httpWebRequest.ContentType = "application/json";
                 if (!string.IsNullOrEmpty(requestBody))
                 {
                     using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
@@ -74,7 +75,6 @@ namespace DranoTro.StagerAccessLibrary
                     // A request other than GET with no body still states its length, which servers require.
                     httpWebRequest.ContentLength = 0;
                 }
-                httpWebRequest.ContentType = "application/json";
 
                 if (!string.IsNullOrEmpty(this._certificatePath))
                 {
@@ -92,7 +92,7 @@ namespace DranoTro.StagerAccessLibrary
                         {
                             ServicePointManager.ServerCertificateValidationCallback += (se, cert, chain, sslerror) =>
                             {
-                                return sslerror == SslPolicyErrors.None || (cert != null && cert.Issuer.Equals(getSelfSignedIssuer()));
+                                return sslerror == SslPolicyErrors.None || (sslerror == SslPolicyErrors.RemoteCertificateChainErrors && isSignedBySelfSignedIssuer(chain, certificate));
                             };
                         }
                     }
@@ -124,10 +124,31 @@ namespace DranoTro.StagerAccessLibrary
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                responseStream = null;
+                throw;
             }
             
             return responseStream;
+        }
+
+        /// <summary>
+        /// A server chain whose one fault is its untrusted root passes only when that root is the
+        /// self-signed issuer and it signed the client certificate.
+        /// </summary>
+        private bool isSignedBySelfSignedIssuer(X509Chain serverChain, X509Certificate2 clientCertificate)
+        {
+            if (serverChain.ChainStatus.Any(status => status.Status != X509ChainStatusFlags.UntrustedRoot))
+            {
+                return false;
+            }
+            X509Certificate2 root = serverChain.ChainElements[serverChain.ChainElements.Count - 1].Certificate;
+            using (X509Chain clientChain = new X509Chain())
+            {
+                clientChain.ChainPolicy.ExtraStore.Add(root);
+                clientChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                clientChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                return root.Subject.Equals(getSelfSignedIssuer()) && clientChain.Build(clientCertificate)
+                    && clientChain.ChainElements[clientChain.ChainElements.Count - 1].Certificate.Thumbprint.Equals(root.Thumbprint);
+            }
         }
 
         private string getSelfSignedThumbprint()

@@ -12,7 +12,7 @@ namespace DranoTro.StagerAccessLibrary
     {
         public const string ADD_REQUEST = "{0}/transaction/add/{1}/{2}";
 
-        public const string ADD_REQUEST_BODY = "{{ \"content\":{{ {0} }}, \"policy\": \"{1}\", \"key\": \"{2}\", \"version\": {3} }}";
+        public const string ADD_REQUEST_BODY = "{{ \"content\":{{ {0} }}, \"policy\": {1}, \"key\": {2}, \"version\": {3} }}";
 
         public const string MERGE_POLICY = "merge";
         public const string NEW_POLICY = "new";
@@ -33,7 +33,7 @@ namespace DranoTro.StagerAccessLibrary
 
                 string request = string.Format(ADD_REQUEST, repository.Url, storageUnit.Name, storageUnit.Scope);
 
-                string payload = string.Format(ADD_REQUEST_BODY, content, policy, Constants.LOCAL_ZONE + ":" + key, version.ToString());
+                string payload = string.Format(ADD_REQUEST_BODY, content, JsonConvert.ToString(policy), JsonConvert.ToString(Constants.LOCAL_ZONE + ":" + key), version.ToString());
 
                 using (StageConnection stageConnection = new StageConnection(repository.CertificatePath, repository.CertificatePassword))
                 {
