@@ -56,6 +56,11 @@ namespace Tests {
       Assert.Empty(Trim("ge~http://localhost:" + StagingFixture.FreePort() + "/groupExpansion", LoginName));
     }
 
+    [Fact]
+    public void AnIdentityWithoutAKnownUserClaimGetsNoClaims() {
+      Assert.Empty(Trim("ge~" + groupExpansion.Url, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress=ann@example.com"));
+    }
+
     private string[] Groups(string properties, params string[] profilesAndClaims) {
       return Program.Trim("ge~" + groupExpansion.Url + "~" + properties, profilesAndClaims).Select(access => access.Item1.Value).ToArray();
     }

@@ -204,8 +204,9 @@ namespace AspireSecurityTrimmer {
         }
       }
       
-      // Lowercasing makes the group-expansion key the same whatever case the claim carried.
-      return strUser.ToLower();
+      // Lowercasing makes the group-expansion key the same whatever case the claim carried; with
+      // no known user identifier the key is empty.
+      return (strUser ?? "").ToLower();
 
     }
 
@@ -243,8 +244,9 @@ namespace AspireSecurityTrimmer {
           using (XmlReader reader = XmlReader.Create(readstream)) {
             while (reader.Read())
             {
-              // Only elements named "group" count, wherever they sit in the response.
-              if (reader.NodeType == XmlNodeType.Element && reader.Name.Equals("group")) {
+              // Only elements named "group" count, wherever they sit in the response; an empty
+              // <group/> adds nothing.
+              if (reader.NodeType == XmlNodeType.Element && reader.Name.Equals("group") && !reader.IsEmptyElement) {
 
                 // This step moves to the node inside the element, so <group>g1</group> adds "g1".
                 reader.Read();
