@@ -101,6 +101,21 @@ namespace Tests {
     }
 
     [Fact]
+    public void ATransactionWithoutTheUnitsScopeGivesNoDocumentAndIsLogged() {
+      BatchBdo batch = Batch(Item(1, "ADD", "a"));
+      batch.StorageUnitScope = "archive";
+      TextWriter error = Console.Error;
+      StringWriter trace = new StringWriter();
+      Console.SetError(trace);
+      try {
+        Assert.Empty(new DocumentDao().GetDocuments(batch));
+      } finally {
+        Console.SetError(error);
+      }
+      Assert.Contains("Aspire_Error | Unexpected | Document of transaction 1 not read", trace.ToString());
+    }
+
+    [Fact]
     public void UseFullNameNamesAnAclByItsFullNameElseDomainAndName() {
       string acls = "{'name':'n1','domain':'D','fullname':'F\\\\full','access':'allow'},{'name':'n2','domain':'D','access':'deny'},{'name':'n3','access':'allow'}";
       BatchBdo batch = Batch(Item(1, "ADD", "full", "'use_full_name':'true'", acls), Item(2, "ADD", "short", "'use_full_name':'false'", acls));

@@ -92,10 +92,10 @@ namespace DranoTro.SharePoint.BDC.AspireDal
                 {
                     nextTransactionNum = Subscription.GetLastTransactionNum(recordArray) ?? startTransactionNum;
                     logWriter.LogVerbose("GetNewBatches:Next transaction num is: {0}", nextTransactionNum);
-                    // The record at the new token was already delivered, so the next crawl must
-                    // not include it again.
-                    includeFirstDocument = false;
                 }
+                // The record at the new token was already delivered, also when the batch limit
+                // stopped the fetches, so the next crawl must not include it again.
+                includeFirstDocument = false;
                 return batches;
             }
             catch (Exception ex)

@@ -194,7 +194,7 @@ namespace DranoTro.SharePoint.BDC.AspireDal
                             // Fetch the domain to construct user name
                             string domain = acl.GetProperty("domain");
 
-                            if (!String.IsNullOrEmpty(domain))
+                            if (!String.IsNullOrEmpty(domain) && name != null)
                             {
                                 // Use username Format - domain/username
                                 name = String.Format("{0}\\{1}", domain, name);
@@ -244,14 +244,15 @@ namespace DranoTro.SharePoint.BDC.AspireDal
             }
             catch (NullReferenceException e)
             {
-                // Only a missing record or content is reported; other null references are
-                // swallowed and the document is dropped silently.
+                // A missing record or content is thrown; any other null reference, such as a
+                // missing scope sub-record, is logged and the document is dropped.
                 if (doc == null || null == doc.GetRecord("content"))
                 { 
                     // If the bundle had no transaction, this line itself throws
                     // NullReferenceException.
                     throw new Exception(string.Format("Content not found for transaction {0}", transaction.GetProperty("_id")), e);
                 }
+                logWriter.LogError("Document of transaction {0} not read: {1}", transaction.GetProperty("_id"), e.ToString());
             }
         }
 

@@ -295,9 +295,12 @@ namespace DranoTro.SharePoint.BDC.AspireLogic
 
              Parallel.ForEach(batches, (BatchBdo batch) =>
                {
-                   // Read outside the lock, so two threads can both see a batch as not loaded and
-                   // both fetch it; duplicates are then resolved by timestamp below.
-                   if (batchCache[crawlSettings.StorageUnit.Name].Contains(batch.GetBatchId()))
+                   // Read under the lock but fetched outside it, so two threads can both see a
+                   // batch as not loaded and both fetch it; duplicates are then resolved by
+                   // timestamp below.
+                   bool batchLoaded;
+                   lock (sync) batchLoaded = batchCache[crawlSettings.StorageUnit.Name].Contains(batch.GetBatchId());
+                   if (batchLoaded)
                    {
                        logWriter.LogVerbose("Documents are already loaded from batch: {0}", batch.GetBatchName());
                    }
