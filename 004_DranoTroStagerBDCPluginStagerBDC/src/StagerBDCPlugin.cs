@@ -237,8 +237,8 @@ namespace DranoTro.StagerBDCPlugin.StagerBDCPluginModel
                     _crawlSettings = new CrawlSettings();
                     _crawlSettings.RepositoryUrl = GetStringProperty(_lobSystemInstanceProperties, "RepositoryUrl");
                     // A non-numeric BatchSize or MaxBatchesToProcess, or a non-boolean
-                    // UseFullName, throws here. The catch below logs it, _isInitialized stays
-                    // false, and the load is retried on the next call.
+                    // UseFullName, throws here. The catch below logs it and the call fails with it,
+                    // _isInitialized stays false, and the load is retried on the next call.
                     _crawlSettings.BatchSize = int.Parse(GetStringProperty(_lobSystemInstanceProperties, "BatchSize", "10"));
                     _crawlSettings.MaxBatchesToProcess = int.Parse(GetStringProperty(_lobSystemInstanceProperties, "MaxBatchesToProcess", "100"));
                     _crawlSettings.RepositoryCertPath = GetStringProperty(_lobSystemInstanceProperties, "RepositoryCertPath");
@@ -275,6 +275,7 @@ UseFullName: {7}", _crawlSettings.RepositoryUrl, _crawlSettings.BatchSize, _craw
             catch (Exception ex)
             {
                 logWriter.LogError(ex);
+                throw;
             }
         }
 
@@ -486,12 +487,15 @@ UseFullName: {7}", _crawlSettings.RepositoryUrl, _crawlSettings.BatchSize, _craw
                                 {
                                     logWriter.LogError(ex);
                                     // A failure to resolve one account is rethrown as
-                                    // ObjectNotFoundException, but the outer catch below absorbs
-                                    // it. The descriptor is then still emitted, holding the
-                                    // entries added so far.
+                                    // ObjectNotFoundException, which passes the outer catch below
+                                    // so that no partial descriptor is emitted.
                                     throw new ObjectNotFoundException(String.Format("Unable to add access information to [{0}] for document [{1}]", documentAcl.Key, documentBdo.Id), ex);
                                 }
                             }
+                        }
+                        catch (ObjectNotFoundException)
+                        {
+                            throw;
                         }
                         catch (Exception ex)
                         {
