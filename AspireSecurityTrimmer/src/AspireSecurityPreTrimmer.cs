@@ -35,7 +35,7 @@ namespace AspireSecurityTrimmer {
     private string _claimProviderContext = "http://sharepoint.microsoft.com/claims/2012/02/claimprovidercontext";
     private bool _useDomain = false;
     private string _userProfileWebApp = null;
-    private EventLog eventLog1 = null; 
+    private EventLog eventLog = null; 
     #endregion
 
 
@@ -44,11 +44,11 @@ namespace AspireSecurityTrimmer {
     /// logged as an error.
     /// </summary>
     public void Initialize(NameValueCollection staticProperties, SearchServiceApplication searchApplication) { 
-      eventLog1 = new System.Diagnostics.EventLog();
+      eventLog = new System.Diagnostics.EventLog();
       // The event source is set before a "claimIssuer" property is read, so log entries use the
       // default issuer name.
-      eventLog1.Source = _claimIssuer;       
-      eventLog1.WriteEntry("Initializing Custom Trimmer", EventLogEntryType.Information);
+      eventLog.Source = _claimIssuer;       
+      eventLog.WriteEntry("Initializing Custom Trimmer", EventLogEntryType.Information);
       if (staticProperties.Get("ge") != null) {
         _groupExpansionLocation = staticProperties.Get("ge");
       }
@@ -56,7 +56,7 @@ namespace AspireSecurityTrimmer {
         try {
           _useDomain = bool.Parse(staticProperties.Get("useDomain"));
         } catch (Exception e) {
-          eventLog1.WriteEntry("Error parsing 'useDomain' property, input value: " + staticProperties.Get("useDomain") + ". \n\nUsing default: " + _useDomain + "\n\nException: " + e.Message + "\n\nStackTrace: " + e.StackTrace, EventLogEntryType.Error);
+          eventLog.WriteEntry("Error parsing 'useDomain' property, input value: " + staticProperties.Get("useDomain") + ". \n\nUsing default: " + _useDomain + "\n\nException: " + e.Message + "\n\nStackTrace: " + e.StackTrace, EventLogEntryType.Error);
         }
       }
       if (staticProperties.Get("claimIssuer") != null) {
@@ -66,13 +66,13 @@ namespace AspireSecurityTrimmer {
         try {
           _groupExpansionTimeout = int.Parse(staticProperties.Get("geTimeout"));
         } catch (Exception e) {
-          eventLog1.WriteEntry("Error parsing 'geTimeout' property, input value: " + staticProperties.Get("geTimeout") + ". \nUsing default: " + _groupExpansionTimeout + "\n\nException: " + e.Message + "\n\nStackTrace: " + e.StackTrace, EventLogEntryType.Error);
+          eventLog.WriteEntry("Error parsing 'geTimeout' property, input value: " + staticProperties.Get("geTimeout") + ". \nUsing default: " + _groupExpansionTimeout + "\n\nException: " + e.Message + "\n\nStackTrace: " + e.StackTrace, EventLogEntryType.Error);
         }
       }
       if (staticProperties.Get("userProfileWebApp") != null) {
         _userProfileWebApp = staticProperties.Get("userProfileWebApp");
       }
-      eventLog1.WriteEntry("Trimmer Properties: GE Location: " + _groupExpansionLocation + " UseDomain: " + _useDomain + " Claims Issuer: " + _claimIssuer + " GETimeout: " + _groupExpansionTimeout + " User Profile Web App: " + _userProfileWebApp, EventLogEntryType.Information);
+      eventLog.WriteEntry("Trimmer Properties: GE Location: " + _groupExpansionLocation + " UseDomain: " + _useDomain + " Claims Issuer: " + _claimIssuer + " GETimeout: " + _groupExpansionTimeout + " User Profile Web App: " + _userProfileWebApp, EventLogEntryType.Information);
     }
 
     public IEnumerable<Tuple<Claim, bool>> AddAccess(IDictionary<string, object> sessionProperties, IIdentity userIdentity) {
@@ -86,7 +86,7 @@ namespace AspireSecurityTrimmer {
 
       // Get new ACLs for user Id
       string[] newAcls = GetMembership(GetUserId(userIdentity));
-      eventLog1.WriteEntry("Membership: " + String.Join(",", newAcls), EventLogEntryType.Information);
+      eventLog.WriteEntry("Membership: " + String.Join(",", newAcls), EventLogEntryType.Information);
 
       if (newAcls != null) {
         // Each group becomes one claim whose issuer and original issuer are both _claimIssuer.
@@ -100,7 +100,7 @@ namespace AspireSecurityTrimmer {
     }
 
     private string GetUserId(IIdentity userIdentity) {
-      eventLog1.WriteEntry("Getting user id for: " + userIdentity, EventLogEntryType.Information);
+      eventLog.WriteEntry("Getting user id for: " + userIdentity, EventLogEntryType.Information);
 
       // We will override our user ID if we find known user identifiers.
       string strUser = null;
@@ -124,7 +124,7 @@ namespace AspireSecurityTrimmer {
             break;
           }
         }
-        eventLog1.WriteEntry("Claims received from user identity: \n" + claimsString, EventLogEntryType.Information);
+        eventLog.WriteEntry("Claims received from user identity: \n" + claimsString, EventLogEntryType.Information);
 
         // hunt for user identifier
         foreach (Claim claim in user.Claims) {
@@ -132,21 +132,21 @@ namespace AspireSecurityTrimmer {
             if (SPClaimTypes.Equals(claim.ClaimType, SPClaimTypes.UserLogonName)) {
               // Windows mode auth.
               strUser = claim.Value; // domain\user format or could be UPN
-              eventLog1.WriteEntry("Windows Mode Claim: " + strUser, EventLogEntryType.Information);
+              eventLog.WriteEntry("Windows Mode Claim: " + strUser, EventLogEntryType.Information);
               break;
             } else if (SPClaimTypes.Equals(claim.ClaimType, "http://schemas.microsoft.com/ws/2008/06/identity/claims/primarysid")) {
               // These are the primary SID for windows users who don't use a UPN
               strUser = claim.Value;
-              eventLog1.WriteEntry("Primary Sid: " + strUser, EventLogEntryType.Information);
+              eventLog.WriteEntry("Primary Sid: " + strUser, EventLogEntryType.Information);
               try {
                 SecurityIdentifier secId = null;
                 
                 secId = new SecurityIdentifier(strUser);             
                 strUser = secId.Translate(typeof(NTAccount)).Value;
-                eventLog1.WriteEntry("Windows Legacy Claim: " + strUser, EventLogEntryType.Information);
+                eventLog.WriteEntry("Windows Legacy Claim: " + strUser, EventLogEntryType.Information);
                 break;
               } catch (Exception e) {
-                eventLog1.WriteEntry(e.Message + "\n\n\n" + e.StackTrace, EventLogEntryType.Error);
+                eventLog.WriteEntry(e.Message + "\n\n\n" + e.StackTrace, EventLogEntryType.Error);
                 strUser = "";
                 continue;
               }
@@ -156,7 +156,7 @@ namespace AspireSecurityTrimmer {
               // The "i:" prefix is added to the claim value before it is passed to the profile
               // lookup.
               strUser = "i:" + claim.Value;
-              eventLog1.WriteEntry("UserId claim: " + strUser, EventLogEntryType.Information);
+              eventLog.WriteEntry("UserId claim: " + strUser, EventLogEntryType.Information);
               try {
 
                 // When no "userProfileWebApp" property was given, the first request's provider
@@ -169,7 +169,7 @@ namespace AspireSecurityTrimmer {
                   }
                   else
                   {
-                    eventLog1.WriteEntry("No User Profile web application or claims provider context available", EventLogEntryType.Error);
+                    eventLog.WriteEntry("No User Profile web application or claims provider context available", EventLogEntryType.Error);
                     strUser = "";
                     continue;
                   }
@@ -180,24 +180,24 @@ namespace AspireSecurityTrimmer {
                 {
                   using(SPSite site = new SPSite(_userProfileWebApp))
                   {
-                    eventLog1.WriteEntry("Site URL for context initialization: " + site.Url, EventLogEntryType.Information);
+                    eventLog.WriteEntry("Site URL for context initialization: " + site.Url, EventLogEntryType.Information);
                     // The profile is looked up under the prefixed id, and its saved account name
                     // replaces strUser.
                     UserProfile up = (new UserProfileManager(SPServiceContext.GetContext(site))).GetUserProfile(strUser);
                     strUser = (up.GetProfileValueCollection("SPS-SavedAccountName")).ToString();
-                    eventLog1.WriteEntry("Windows Legacy Claim: " + strUser, EventLogEntryType.Information);
+                    eventLog.WriteEntry("Windows Legacy Claim: " + strUser, EventLogEntryType.Information);
                   }
                 });           
                 
                 break;
               } catch (Exception e) {
-                eventLog1.WriteEntry(e.Message + "\n\n\n" + e.StackTrace, EventLogEntryType.Error);
+                eventLog.WriteEntry(e.Message + "\n\n\n" + e.StackTrace, EventLogEntryType.Error);
                 strUser = "";
                 continue;
               }
             } else if (claim.ClaimType.Equals(_loginNameClaimType)) {
               strUser = claim.Value;
-              eventLog1.WriteEntry("Login Name Claim: " + strUser, EventLogEntryType.Information);
+              eventLog.WriteEntry("Login Name Claim: " + strUser, EventLogEntryType.Information);
               break;
             }
           }
@@ -212,7 +212,7 @@ namespace AspireSecurityTrimmer {
 
     private string[] GetMembership(String key) {
       // Make the call to resolve groups to ACLS
-      eventLog1.WriteEntry("Getting membership for: " + key + " - Use Domain: " + _useDomain, EventLogEntryType.Information);
+      eventLog.WriteEntry("Getting membership for: " + key + " - Use Domain: " + _useDomain, EventLogEntryType.Information);
       string userId = key;
       if (!_useDomain && userId.Contains("\\")) {
         userId = userId.Substring(userId.IndexOf("\\") + 1);
@@ -228,7 +228,7 @@ namespace AspireSecurityTrimmer {
         if (String.IsNullOrEmpty(_groupExpansionLocation)) {
           return new String[0];
         }
-        eventLog1.WriteEntry("Request: " + _groupExpansionLocation + "?username=" + username, EventLogEntryType.Information);
+        eventLog.WriteEntry("Request: " + _groupExpansionLocation + "?username=" + username, EventLogEntryType.Information);
         // The username is escaped only in the real request; the log line above shows it unescaped.
         HttpWebRequest request = WebRequest.Create(_groupExpansionLocation + "?username=" + Uri.EscapeDataString(username)) as HttpWebRequest;
         
@@ -258,7 +258,7 @@ namespace AspireSecurityTrimmer {
           }
         }
       } catch (Exception e) {
-        eventLog1.WriteEntry(e.Message + "\n\n\n" + e.StackTrace, EventLogEntryType.Error);
+        eventLog.WriteEntry(e.Message + "\n\n\n" + e.StackTrace, EventLogEntryType.Error);
         return new string[0];
       }
     }

@@ -401,15 +401,15 @@ UseFullName: {7}", _crawlSettings.RepositoryUrl, _crawlSettings.BatchSize, _craw
             // the url is returned unchanged.
             if (m != null)
             {
-                Group myGroup1 = m.Groups[1];  //This is from above so we don't just lose all our information.
-                Group myGroup2 = m.Groups[12];  //12 is the group that is the remaining path. 
-                if (myGroup2 != null)
+                Group hostGroup = m.Groups[1];  //This is from above so we don't just lose all our information.
+                Group pathGroup = m.Groups[12];  //12 is the group that is the remaining path. 
+                if (pathGroup != null)
                 {
-                    string myContent = myGroup2.Value;
-                    if (myContent.Contains("."))  //Check if we in fact have a string to change and if so, we change it
+                    string path = pathGroup.Value;
+                    if (path.Contains("."))  //Check if we in fact have a string to change and if so, we change it
                     {
-                        myContent = myContent.Replace(".", "%2E");
-                        return myGroup1.Value + myContent;
+                        path = path.Replace(".", "%2E");
+                        return hostGroup.Value + path;
                     }
                 }
             }
@@ -442,10 +442,10 @@ UseFullName: {7}", _crawlSettings.RepositoryUrl, _crawlSettings.BatchSize, _craw
                     {
                         string username = WindowsIdentity.GetCurrent().Name;
                         NTAccount loggedInNtAccount = new NTAccount(username.Split('\\')[0], username.Split('\\')[1]);
-                        SecurityIdentifier s = (SecurityIdentifier)loggedInNtAccount.
+                        SecurityIdentifier ownerSid = (SecurityIdentifier)loggedInNtAccount.
                             Translate(typeof(SecurityIdentifier));
                         CommonSecurityDescriptor securityAcl = new CommonSecurityDescriptor(false,
-                             false,ControlFlags.None,s,null,null,null);
+                             false,ControlFlags.None,ownerSid,null,null,null);
                         byte[] result;
                         try
                         {
@@ -534,7 +534,7 @@ UseFullName: {7}", _crawlSettings.RepositoryUrl, _crawlSettings.BatchSize, _craw
             {
                 using (MemoryStream memStream = new MemoryStream())
                 {
-                    StringBuilder strBld = new StringBuilder();
+                    StringBuilder aclKeys = new StringBuilder();
                     BinaryWriter binaryWriter = new BinaryWriter(memStream);
                     foreach (var documentAcl in documentBdo.DocumentAcls)
                     {
@@ -547,10 +547,10 @@ UseFullName: {7}", _crawlSettings.RepositoryUrl, _crawlSettings.BatchSize, _craw
                         }
                         // This builder only feeds the verbose log line below; it does not affect
                         // the output bytes.
-                        strBld.Append(" " + key);
+                        aclKeys.Append(" " + key);
                         AddClaimAcl(binaryWriter, documentAcl.Value, CLAIM_TYPE, key, claimsIssuer);
                     }
-                    logWriter.LogVerbose(string.Format("Added to document: {0} Acls: {1}", documentBdo.Id, strBld.ToString()));
+                    logWriter.LogVerbose(string.Format("Added to document: {0} Acls: {1}", documentBdo.Id, aclKeys.ToString()));
                     // Flush before ToArray so that every written entry is in the stream.
                     binaryWriter.Flush();
                     result = memStream.ToArray();
