@@ -139,10 +139,7 @@ namespace AspireSecurityTrimmer {
               strUser = claim.Value;
               eventLog.WriteEntry("Primary Sid: " + strUser, EventLogEntryType.Information);
               try {
-                SecurityIdentifier secId = null;
-                
-                secId = new SecurityIdentifier(strUser);             
-                strUser = secId.Translate(typeof(NTAccount)).Value;
+                strUser = new SecurityIdentifier(strUser).Translate(typeof(NTAccount)).Value;
                 eventLog.WriteEntry("Windows Legacy Claim: " + strUser, EventLogEntryType.Information);
                 break;
               } catch (Exception e) {
@@ -237,8 +234,7 @@ namespace AspireSecurityTrimmer {
         request.Timeout = _groupExpansionTimeout;
         request.UserAgent = "AspireSecurityTrimmer";
         HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-        Encoding encode = System.Text.Encoding.UTF8;
-        using (StreamReader readstream = new StreamReader(response.GetResponseStream(), encode)) {
+        using (StreamReader readstream = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
 
           List<String> acls = new List<string>(); 
           using (XmlReader reader = XmlReader.Create(readstream)) {

@@ -49,8 +49,7 @@ namespace DranoTro.StagerAccessLibrary
                         {
                             using (JsonTextReader jsonTextReader = new JsonTextReader(streamReader))
                             {
-                                Record storageUnitRecord = new Record(JObject.Load(jsonTextReader));
-                                return storageUnitRecord;
+                                return new Record(JObject.Load(jsonTextReader));
                             }
                         }
                     

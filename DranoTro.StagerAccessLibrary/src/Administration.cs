@@ -45,8 +45,7 @@ namespace DranoTro.StagerAccessLibrary
                     {
                         using (JsonTextReader jsonTextReader = new JsonTextReader(streamReader))
                         {
-                            Record storageUnitRecord = new Record(JObject.Load(jsonTextReader));
-                            string result = storageUnitRecord.GetProperty(MESSAGE_PROPERTY);
+                            string result = new Record(JObject.Load(jsonTextReader)).GetProperty(MESSAGE_PROPERTY);
                             if (!result.Equals(OK_RESULT))
                             {
                                 throw new InvalidProgramException(string.Format("Unable to create Storage Unit '{0}'. Message: {1}", storageUnitName, result));
@@ -57,8 +56,7 @@ namespace DranoTro.StagerAccessLibrary
             }
             catch (Exception e)
             {
-                string message = "Unable to create Storage Unit";
-                throw new Exception(message, e);
+                throw new Exception("Unable to create Storage Unit", e);
             }
         }
 
@@ -82,8 +80,7 @@ namespace DranoTro.StagerAccessLibrary
                     {
                         using (JsonTextReader jsonTextReader = new JsonTextReader(streamReader))
                         {
-                            Record storageUnitRecord = new Record(JObject.Load(jsonTextReader));
-                            return storageUnitRecord;
+                            return new Record(JObject.Load(jsonTextReader));
                         }
                     }
                 }

@@ -22,13 +22,10 @@ namespace DranoTro.StagerAccessLibrary
 
         public RecordArray GetArray(string key)
         {
-            JToken record = _jsonObject.GetValue(key);
-            if (record != null && record.HasValues)
+            JToken array = _jsonObject.GetValue(key);
+            if (array != null && array.HasValues)
             {
-                JArray content = _jsonObject.Value<JArray>(key);
-                RecordArray recordArray = new RecordArray(content);
-
-                return recordArray;
+                return new RecordArray(_jsonObject.Value<JArray>(key));
             }
             return null;
         }
@@ -37,10 +34,7 @@ namespace DranoTro.StagerAccessLibrary
         {
             if (_jsonObject.GetValue(key) != null && _jsonObject.GetValue(key).HasValues)
             {
-                JObject content = _jsonObject.Value<JObject>(key);
-                Record record = new Record(content);
-
-                return record;
+                return new Record(_jsonObject.Value<JObject>(key));
             }
             return null;
         }
@@ -60,14 +54,14 @@ namespace DranoTro.StagerAccessLibrary
                     property.Value.Type.Equals(JTokenType.Boolean) || property.Value.Type.Equals(JTokenType.Integer) ||
                     property.Value.Type.Equals(JTokenType.Float))
                 {
-                    recordProperties.Add(new RecordProperty { Name = property.Name, Value = (string)property.Value.ToObject(typeof(String)) });
+                    recordProperties.Add(new RecordProperty { Name = property.Name, Value = property.Value.ToObject<string>() });
                 }
                 else if (property.Value.Type.Equals(JTokenType.Array))
                 {
                     // A repeated field holds its values in an array: each is one property of its name.
                     foreach (JValue value in property.Value.Children<JValue>())
                     {
-                        recordProperties.Add(new RecordProperty { Name = property.Name, Value = (string)value.ToObject(typeof(String)) });
+                        recordProperties.Add(new RecordProperty { Name = property.Name, Value = value.ToObject<string>() });
                     }
                 }
             }

@@ -18,10 +18,7 @@ namespace DranoTro.StagerAccessLibrary
 
         public RecordArray GetArray(string key)
         {
-            JArray content = _jsonArray.Value<JArray>(int.Parse(key));
-            RecordArray recordArray = new RecordArray(content);
-
-            return recordArray;
+            return new RecordArray(_jsonArray.Value<JArray>(int.Parse(key)));
         }
 
         public List<Record> GetAllRecords() {
@@ -36,24 +33,15 @@ namespace DranoTro.StagerAccessLibrary
         }
 
         public Record GetRecord(string key) {
-            JObject record = _jsonArray.Value<JObject>(int.Parse(key));
-            Record recordProp = new Record(record);
-
-            return recordProp;
+            return new Record(_jsonArray.Value<JObject>(int.Parse(key)));
         }
 
         public Record GetLastRecord() {
-            JObject record = (JObject) _jsonArray.Last;
-            Record recordProp = new Record(record);
-
-            return recordProp;
+            return new Record((JObject)_jsonArray.Last);
         }
 
         public Record GetFirstRecord() {
-            JObject record = (JObject)_jsonArray.First;
-            Record recordProp = new Record(record);
-
-            return recordProp;
+            return new Record((JObject)_jsonArray.First);
         }
     }
 }

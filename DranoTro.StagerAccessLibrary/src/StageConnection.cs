@@ -30,7 +30,7 @@ namespace DranoTro.StagerAccessLibrary
         public WebHeaderCollection latestHeaders { get; set; }
 
         /// <summary>
-        /// Executes a get request to a Stag REST entry point.
+        /// Executes a get request to a Stage REST entry point.
         /// </summary>
         /// <param name="RequestUrl">Url of the request.</param>
         /// <returns></returns>
@@ -46,7 +46,7 @@ namespace DranoTro.StagerAccessLibrary
         }
 
         /// <summary>
-        /// Executes a request with the given HTTP method to a Stag REST entry point.
+        /// Executes a request with the given HTTP method to a Stage REST entry point.
         /// </summary>
         /// <param name="RequestUrl">Url of the request</param>
         /// <param name="requestBody">Request JSON string body</param>
@@ -78,7 +78,6 @@ namespace DranoTro.StagerAccessLibrary
 
                 if (!string.IsNullOrEmpty(this._certificatePath))
                 {
-                    certificate = null;
                     if (string.IsNullOrEmpty(this._certificatePassword))
                     {
                         certificate = new X509Certificate2(this._certificatePath);
@@ -179,9 +178,9 @@ namespace DranoTro.StagerAccessLibrary
         private string GetHeaders(WebHeaderCollection headers)
         {
             string result = string.Empty;
-            foreach (string key in latestHeaders.Keys)
+            foreach (string key in headers.Keys)
             {
-                result = result + (string.IsNullOrEmpty(result) ? "" : ",") + key + ":" + latestHeaders[key];
+                result = result + (string.IsNullOrEmpty(result) ? "" : ",") + key + ":" + headers[key];
             }
             return result;
         }

@@ -57,8 +57,7 @@ namespace DranoTro.StagerAccessLibrary
                     {
                         using (JsonTextReader jsonTextReader = new JsonTextReader(streamReader))
                         {
-                            JArray transactionsArray = JArray.Load(jsonTextReader);
-                            RecordArray transactionRecordArray = new RecordArray(transactionsArray);
+                            RecordArray transactionRecordArray = new RecordArray(JArray.Load(jsonTextReader));
 
                             startId = GetLastTransactionNum(transactionRecordArray);
 

@@ -43,8 +43,7 @@ namespace DranoTro.StagerAccessLibrary
                     {
                         using (JsonTextReader jsonTextReader = new JsonTextReader(streamReader))
                         {
-                            Record storageUnitRecord = new Record(JObject.Load(jsonTextReader));
-                            string result = storageUnitRecord.GetProperty(Constants.MESSAGE_PROPERTY);
+                            string result = new Record(JObject.Load(jsonTextReader)).GetProperty(Constants.MESSAGE_PROPERTY);
                             if (!result.Equals(Constants.OK_RESULT))
                             {
                                 throw new InvalidProgramException(string.Format("Unable to add record. Message: {0}", result));
@@ -55,8 +54,7 @@ namespace DranoTro.StagerAccessLibrary
             }
             catch (Exception e)
             {
-                string message = "Unable to add record";
-                throw new Exception(message, e);
+                throw new Exception("Unable to add record", e);
             }
         }
     }

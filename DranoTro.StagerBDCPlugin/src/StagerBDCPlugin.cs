@@ -100,9 +100,7 @@ namespace DranoTro.StagerBDCPlugin.StagerBDCPluginModel
                 DocumentBdo docBdo = documentLogic.GetDocument(id, _crawlSettings);
 
                 // Translate the Document from BDO to a Stager Document
-                AspireDocument document = TranslateDocumentBdoToAspireDocument(docBdo, _crawlSettings.ClaimsIssuer, _crawlSettings.UseFullName);
-
-                return document;
+                return TranslateDocumentBdoToAspireDocument(docBdo, _crawlSettings.ClaimsIssuer, _crawlSettings.UseFullName);
             }
             catch (Exception ex)
             {
@@ -207,8 +205,7 @@ namespace DranoTro.StagerBDCPlugin.StagerBDCPluginModel
                 documentLogic.ClearCache(_crawlSettings.StorageUnitName);
 
                 logWriter.LogInfo("Invoke service method: GetNewAspireDocuments({0})", timestamp.ToString("yyyyMMddHHmmss"));
-                string[] ids = documentLogic.GetNewDocuments(_crawlSettings);
-                return ids;
+                return documentLogic.GetNewDocuments(_crawlSettings);
             }
             catch (Exception ex)
             {
@@ -308,14 +305,12 @@ UseFullName: {7}", _crawlSettings.RepositoryUrl, _crawlSettings.BatchSize, _craw
         {
             try
             {
-                Repository repository = new Repository
+                return new Repository
                 {
                     Url = _crawlSettings.RepositoryUrl,
                     CertificatePath = _crawlSettings.RepositoryCertPath,
                     CertificatePassword = _crawlSettings.RepositoryCertPassword
                 };
-
-                return repository;
             }
             catch (Exception ex)
             {
@@ -582,15 +577,13 @@ UseFullName: {7}", _crawlSettings.RepositoryUrl, _crawlSettings.BatchSize, _craw
             // followed by 4 bytes.
             dest.Write(isAllow ? (byte)0 : (byte)1);
             dest.Write((byte)1);
-            dest.Write((int)claimValue.Length);
+            dest.Write(claimValue.Length);
             dest.Write(Encoding.Unicode.GetBytes(claimValue));
-            dest.Write((int)claimType.Length);
+            dest.Write(claimType.Length);
             dest.Write(Encoding.Unicode.GetBytes(claimType));
-            // A string's Length is an int, so this writes the same 4-byte prefix as the casts
-            // above.
             dest.Write(@"http://www.w3.org/2001/XMLSchema#string".Length);
             dest.Write(Encoding.Unicode.GetBytes(@"http://www.w3.org/2001/XMLSchema#string"));
-            dest.Write((int)claimIssuer.Length); ;
+            dest.Write(claimIssuer.Length);
             dest.Write(Encoding.Unicode.GetBytes(claimIssuer));
 
         }

@@ -115,17 +115,11 @@ namespace DranoTro.SharePoint.BDC.AspireDal
       {
          try
          {
-             bool createStorageUnit = false;
              // Null statistics are taken to mean the transaction storage unit does not exist yet.
-             Record statistics = Administration.GetStatistics(crawlSettings.StagingRepository, BCS_TRANSACTION_PUBLISHER_STORAGE_UNIT);
-             if (statistics == null)
+             if (Administration.GetStatistics(crawlSettings.StagingRepository, BCS_TRANSACTION_PUBLISHER_STORAGE_UNIT) == null)
              {
-                 createStorageUnit = true;
+                 CreateTransactionStorageUnit(crawlSettings.StagingRepository);
              }
-            if (createStorageUnit)
-            {
-                CreateTransactionStorageUnit(crawlSettings.StagingRepository);
-            }
                         
                  StorageUnit storageUnit = new StorageUnit{
                   Name=BCS_TRANSACTION_PUBLISHER_STORAGE_UNIT,

@@ -89,8 +89,7 @@ namespace DranoTro.SharePoint.BDC.AspireDal
                 // and ProcessTransaction relies on catching that.
                 Record content = documentRecord.GetRecord("content").GetRecord(storageScope);
 
-                Record recordFields = content.GetRecord("fields");
-                ProcessFields(documentBdo, recordFields);
+                ProcessFields(documentBdo, content.GetRecord("fields"));
 
                 // Runs after the fields are read, so an explicit claim_issuer value wins and
                 // documents without one default to public.
@@ -99,9 +98,8 @@ namespace DranoTro.SharePoint.BDC.AspireDal
                     documentBdo.SecurityType = SECURITY_TYPE_PUBLIC;
                 }
 
-                RecordArray recordAcls = content.GetArray("acls");
                 // Must follow ProcessFields, because UseFullName decides how ACL names are built.
-                ProcessAcls(documentBdo, recordAcls);
+                ProcessAcls(documentBdo, content.GetArray("acls"));
             }
             return documentBdo;
         }
