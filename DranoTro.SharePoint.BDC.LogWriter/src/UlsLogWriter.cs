@@ -18,7 +18,7 @@ namespace DranoTro.SharePoint.BDC.LogWriter {
     /// the local farm.
     /// </summary>
     private UlsLogWriter()
-      : base("Aspire SharePoint Publisher", SPFarm.Local) {
+      : base(DiagnosticAreaName, SPFarm.Local) {
     }
 
     public static UlsLogWriter Instance {

@@ -3,6 +3,7 @@ using Microsoft.BusinessData.MetadataModel.Collections;
 using Microsoft.BusinessData.Runtime;
 using Microsoft.BusinessData.SystemSpecific;
 using DranoTro.SharePoint.BDC.AspireBdo;
+using DranoTro.SharePoint.BDC.AspireDal;
 using DranoTro.SharePoint.BDC.AspireLogic;
 using DranoTro.SharePoint.BDC.LogWriter;
 using DranoTro.StagerAccessLibrary;
@@ -236,7 +237,7 @@ namespace DranoTro.StagerBDCPlugin.StagerBDCPluginModel
                     // A non-numeric BatchSize or MaxBatchesToProcess, or a non-boolean
                     // UseFullName, throws here. The catch below logs it and the call fails with it,
                     // _isInitialized stays false, and the load is retried on the next call.
-                    _crawlSettings.BatchSize = int.Parse(GetStringProperty(_lobSystemInstanceProperties, "BatchSize", "10"));
+                    _crawlSettings.BatchSize = int.Parse(GetStringProperty(_lobSystemInstanceProperties, "BatchSize", BatchDaoConstants.DEFAULT_BATCH_SIZE.ToString()));
                     _crawlSettings.MaxBatchesToProcess = int.Parse(GetStringProperty(_lobSystemInstanceProperties, "MaxBatchesToProcess", "100"));
                     _crawlSettings.RepositoryCertPath = GetStringProperty(_lobSystemInstanceProperties, "RepositoryCertPath");
                     _crawlSettings.RepositoryCertPassword = GetStringProperty(_lobSystemInstanceProperties, "RepositoryCertPassword");

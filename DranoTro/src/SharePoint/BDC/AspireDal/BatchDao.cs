@@ -179,7 +179,7 @@ namespace DranoTro.SharePoint.BDC.AspireDal
 
             // Must match the record id under which StoreLastTransactionId's overwrite lands for
             // this unit.
-            String recordId = "LOCAL_ZONE:" + crawlSettings.StorageUnit.Name;
+            String recordId = StagerAccessLibrary.Constants.LOCAL_ZONE + ":" + crawlSettings.StorageUnit.Name;
 
             logWriter.LogVerbose(string.Format("BatchDao.GetLastTransactionId:Getting last transaction - StorageUnit: {0} was created", BCS_TRANSACTION_PUBLISHER_STORAGE_UNIT));
             Record record =  Access.Fetch(crawlSettings.StagingRepository, storageUnit, recordId, true);
