@@ -1,6 +1,6 @@
-// Stand-in for the group expansion service that the security trimmer (part 001) asks: a small HTTP
-// server that answers GET ?username=U with XML holding one <group> element for each group of U,
-// read from a text file of users and their groups.
+// Stand-in for the group expansion service that the security trimmer (AspireSecurityTrimmer) asks:
+// a small HTTP server that answers GET ?username=U with XML holding one <group> element for each
+// group of U, read from a text file of users and their groups.
 using System;
 using System.Collections.Generic;
 using System.IO;

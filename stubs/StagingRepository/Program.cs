@@ -1,6 +1,6 @@
 // Stand-in for the staging repository server: a small HTTP server that answers the requests of the
-// access library (part 003). Each storage unit is one JSON file of its transactions in the data
-// folder, read on each request and written after each change.
+// access library (DranoTro.StagerAccessLibrary). Each storage unit is one JSON file of its
+// transactions in the data folder, read on each request and written after each change.
 using System;
 using System.Collections.Generic;
 using System.IO;
